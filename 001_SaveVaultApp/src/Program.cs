@@ -2,10 +2,12 @@ using System.Reflection;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Windows;
-using System.Windows.Forms;
 using SaveVault.Core;
+#if WINDOWS
+using System.Windows.Forms;
 using Clipboard = System.Windows.Forms.Clipboard;
 using MessageBox = System.Windows.Forms.MessageBox;
+#endif
 
 namespace SaveVault.App;
 
@@ -49,9 +51,14 @@ public static class Program
             return 0;
         }
 
+#if WINDOWS
         var app = new App();
         app.InitializeComponent();
         return app.Run();
+#else
+        Console.Error.WriteLine("The Save Vault tray app runs on Windows only.");
+        return 1;
+#endif
     }
 
     public static string AppVersion
@@ -77,6 +84,7 @@ public static class Program
     }
 }
 
+#if WINDOWS
 [SupportedOSPlatform("windows")]
 public sealed class TrayIconController : IDisposable
 {
@@ -313,3 +321,4 @@ public sealed class TrayIconController : IDisposable
         try { menu.Dispose(); } catch { }
     }
 }
+#endif

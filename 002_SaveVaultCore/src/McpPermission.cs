@@ -1,0 +1,7 @@
+namespace SaveVault.Core;
+
+public enum McpPermission
+{
+    Full,
+    ReadOnly,
+}

@@ -1,0 +1,9 @@
+namespace SaveVault.Core;
+
+public enum RelayStatus
+{
+    Offline,
+    Connecting,
+    Connected,
+    Error,
+}
