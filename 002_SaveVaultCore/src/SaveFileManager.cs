@@ -64,8 +64,6 @@ public sealed partial class SaveFileManager
             .ToList();
     }
 
-    public bool KnowledgeBaseExists(string kb) => ListKnowledgeBases().Any(k => k.Name == kb);
-
     public List<VaultPage> ListFiles(string kb)
     {
         var dir = KbPath(kb);
@@ -184,7 +182,7 @@ public sealed partial class SaveFileManager
     {
         File.Delete(ExistingFilePath(kb, NotSystemFile(filename)));
         var page = $"{kb}/{filename}";
-        SaveRelations(ReadRelations().Where(r => r.From != page && r.To != page).ToList(), kb);
+        UpdateRelations(relations => relations.Where(r => r.From != page && r.To != page), kb);
     }
 
     /// <summary>
@@ -201,9 +199,8 @@ public sealed partial class SaveFileManager
         File.Move(source, target);
 
         string from = $"{fromKb}/{filename}", to = $"{toKb}/{filename}";
-        SaveRelations(ReadRelations()
-            .Select(r => r with { From = r.From == from ? to : r.From, To = r.To == from ? to : r.To })
-            .ToList(), fromKb, toKb);
+        UpdateRelations(relations => relations
+            .Select(r => r with { From = r.From == from ? to : r.From, To = r.To == from ? to : r.To }), fromKb, toKb);
     }
 
     /// <summary>
@@ -234,9 +231,9 @@ public sealed partial class SaveFileManager
     {
         var fromKb = ExistingPage(from);
         var toKb = ExistingPage(to);
-        var relations = ReadRelations().Where(r => r.From != from || r.To != to).ToList();
-        relations.Add(new Relation(from, to, reason));
-        SaveRelations(relations, fromKb, toKb);
+        UpdateRelations(relations => relations
+            .Where(r => r.From != from || r.To != to)
+            .Append(new Relation(from, to, reason)), fromKb, toKb);
     }
 
     public List<Relation> RelationsOf(string kb, string filename)
@@ -247,16 +244,17 @@ public sealed partial class SaveFileManager
     }
 
     /// <summary>
-    /// Writes the relations and rebuilds the index of the given knowledge bases and of every
-    /// knowledge base a changed relation touches.
+    /// Writes the changed relations and rebuilds the index of the given knowledge bases and of
+    /// every knowledge base a changed relation touches.
     /// </summary>
-    private void SaveRelations(List<Relation> relations, params string[] kbs)
+    private void UpdateRelations(Func<List<Relation>, IEnumerable<Relation>> change, params string[] kbs)
     {
         var old = ReadRelations();
-        var changed = old.Except(relations).Concat(relations.Except(old)).ToList();
+        var relations = change(old).ToList();
         File.WriteAllText(Path.Combine(RootPath, RelationsFile), JsonSerializer.Serialize(relations, RelationsJson));
+        var changed = old.Except(relations).Concat(relations.Except(old));
         var touched = kbs.Concat(changed.SelectMany(r => new[] { r.From, r.To }).Select(p => p.Split('/')[0]));
-        foreach (var kb in touched.Distinct().Where(KnowledgeBaseExists)) RebuildIndex(kb);
+        foreach (var kb in touched.Distinct().Where(kb => Directory.Exists(Path.Combine(RootPath, kb)))) RebuildIndex(kb);
     }
 
     private string ExistingPage(string page)
