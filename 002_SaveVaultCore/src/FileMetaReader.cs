@@ -176,7 +176,7 @@ public static partial class FileMetaReader
         }
     }
 
-    private static string IsoDate(DateTimeOffset date)
+    internal static string IsoDate(DateTimeOffset date)
         => date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
     private static string DomainFromUrl(string url)

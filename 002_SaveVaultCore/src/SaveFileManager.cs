@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -165,7 +164,7 @@ public sealed partial class SaveFileManager
         var dir = KbPath(kb);
         var slug = SlugSeparatorRegex().Replace(topic.ToLowerInvariant(), "-").Trim('-');
         var filename = $"topic-{slug}.md";
-        var savedAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        var savedAt = FileMetaReader.IsoDate(DateTimeOffset.UtcNow);
         File.WriteAllText(Path.Combine(dir, filename),
             Frontmatter.Generate(content, new FileMeta(topic, "", "", "topic", savedAt)));
         RebuildIndex(kb);

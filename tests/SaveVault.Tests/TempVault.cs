@@ -11,7 +11,7 @@ namespace SaveVault.Tests;
 /// </summary>
 public sealed class TempVault : IDisposable
 {
-    public static readonly string Recent = DateTimeOffset.UtcNow.AddDays(-3).ToString("yyyy-MM-ddTHH:mm:ssZ");
+    public static readonly string Recent = FileMetaReader.IsoDate(DateTimeOffset.UtcNow.AddDays(-3));
 
     public string Root { get; } = Directory.CreateTempSubdirectory("savevault-").FullName;
 
