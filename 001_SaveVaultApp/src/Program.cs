@@ -206,7 +206,6 @@ public sealed class TrayIconController : IDisposable
 
     private void OnOpenVault(object? sender, EventArgs e)
     {
-        analytics.Track("vault_finder_opened", new Dictionary<string, object?> { ["source"] = "tray" });
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
@@ -214,8 +213,9 @@ public sealed class TrayIconController : IDisposable
                 FileName = fileManager.RootPath,
                 UseShellExecute = true,
             });
+            analytics.Track("vault_finder_opened", new Dictionary<string, object?> { ["source"] = "tray" });
         }
-        catch { }
+        catch (Exception ex) { ShowError("Open Vault", ex.Message); }
     }
 
     private void OnToggleClaude(object? sender, EventArgs e)

@@ -47,10 +47,10 @@ public static class Frontmatter
             if (colon < 0) continue;
             var key = raw[..colon].Trim();
             var val = raw[(colon + 1)..].Trim();
-            // Surrounding quotes are removed but escapes from EscapeYaml are not undone, so a
-            // title with a quote reads back with its backslash.
+            // Surrounding quotes are removed and the escapes from EscapeYaml undone.
             if (val.Length >= 2 && val[0] == '"' && val[^1] == '"')
-                val = val[1..^1];
+                val = val[1..^1].Replace("\\\"", "\"", StringComparison.Ordinal)
+                                .Replace("\\\\", "\\", StringComparison.Ordinal);
             // A repeated key keeps its last value.
             map[key] = val;
         }

@@ -79,6 +79,7 @@ public sealed class McpRelayClient : IDisposable
 
     public void Enable()
     {
+        CancellationTokenSource cts;
         lock (gate)
         {
             if (enabled) return;
@@ -87,10 +88,8 @@ public sealed class McpRelayClient : IDisposable
             // This cancels any earlier session token, so a loop left over from a previous enable
             // stops before the new one starts.
             sessionCts?.Cancel();
-            sessionCts = new CancellationTokenSource();
+            cts = sessionCts = new CancellationTokenSource();
         }
-        // The new token source is read after the lock is released.
-        var cts = sessionCts!;
         runLoop = Task.Run(() => RunLoopAsync(cts.Token));
     }
 
@@ -166,6 +165,8 @@ public sealed class McpRelayClient : IDisposable
             try
             {
                 await RunOneSessionAsync(token).ConfigureAwait(false);
+                // A session the server closed or a failed receive ended is offline until the retry.
+                SetStatus(RelayStatus.Offline, null);
             }
             catch (OperationCanceledException)
             {
@@ -187,10 +188,10 @@ public sealed class McpRelayClient : IDisposable
                 if (!enabled) break;
             }
 
-            // reconnectAttempt is changed here without the lock. It is also reset from other
-            // threads and from inside a session.
-            var delay = ReconnectDelays[Math.Min(reconnectAttempt, ReconnectDelays.Length - 1)];
-            reconnectAttempt++;
+            // reconnectAttempt is also reset from other threads and from inside a session, so it
+            // is changed under the lock.
+            TimeSpan delay;
+            lock (gate) delay = ReconnectDelays[Math.Min(reconnectAttempt++, ReconnectDelays.Length - 1)];
             try
             {
                 await Task.Delay(delay, token).ConfigureAwait(false);
@@ -224,8 +225,7 @@ public sealed class McpRelayClient : IDisposable
         // close a socket that is half open.
         lock (gate) { socket = ws; }
         SetStatus(RelayStatus.Connected, null);
-        // The properties argument is null here.
-        trackEvent?.Invoke("vault_chatgpt_relay_connected", null!);
+        trackEvent?.Invoke("vault_chatgpt_relay_connected", new Dictionary<string, object>());
 
         var sessionStart = DateTimeOffset.UtcNow;
         var resetDone = false;
@@ -266,7 +266,7 @@ public sealed class McpRelayClient : IDisposable
                 // window so a real outage doesn't retain a huge delay forever.
                 if (!resetDone && DateTimeOffset.UtcNow - sessionStart >= StableUptimeThreshold)
                 {
-                    reconnectAttempt = 0;
+                    lock (gate) reconnectAttempt = 0;
                     resetDone = true;
                 }
 
@@ -296,7 +296,7 @@ public sealed class McpRelayClient : IDisposable
                 // single hiccup doesn't sit through up to 60s of delay on next reconnect.
                 if (!resetDone)
                 {
-                    reconnectAttempt = 0;
+                    lock (gate) reconnectAttempt = 0;
                     resetDone = true;
                 }
             }

@@ -81,12 +81,12 @@ public class McpToolTests
         Assert.Contains("minibase_write_topic", synthesis);
 
         Assert.Equal("Topic page written: Research/topic-react-state.md",
-            vault.Tool("write_topic", new { kb = "Research", topic = "React: State", content = "First draft." }).Text);
-        vault.Tool("write_topic", new { kb = "Research", topic = "React: State", content = "Second draft." });
+            vault.Tool("write_topic", new { kb = "Research", topic = "React: \"State\"", content = "First draft." }).Text);
+        vault.Tool("write_topic", new { kb = "Research", topic = "React: \"State\"", content = "Second draft." });
         var topic = vault.Tool("read_file", new { kb = "Research", filename = "topic-react-state.md" }).Text;
-        Assert.Equal(("React: State", "topic"), (Frontmatter.Parse(topic).Title, Frontmatter.Parse(topic).Template));
+        Assert.Equal(("React: \"State\"", "topic"), (Frontmatter.Parse(topic).Title, Frontmatter.Parse(topic).Template));
         Assert.EndsWith("Second draft.", topic);
-        Assert.Matches(@"^- topic-react-state\.md: React: State \(\d{4}-\d\d-\d\d\)$", vault.Tool("list_topics", new { kb = "Research" }).Text);
+        Assert.Matches(@"^- topic-react-state\.md: React: ""State"" \(\d{4}-\d\d-\d\d\)$", vault.Tool("list_topics", new { kb = "Research" }).Text);
         Assert.Equal("No topic pages in 'Cooking'.", vault.Tool("list_topics", new { kb = "Cooking" }).Text);
 
         vault.Tool("add_relation", new { from = "Research/old-notes.md", to = "Research/react-hooks.md", reason = "Same library" });

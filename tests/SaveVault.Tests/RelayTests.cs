@@ -15,7 +15,9 @@ public class RelayTests
         using var relay = new RelayStub.RelayStub(port);
         relay.Start();
         var config = new ChatGPTConfig(new Preferences(Path.Combine(vault.Root, "_prefs", "preferences.json")));
-        using var client = new McpRelayClient(vault.Manager, config, connectUriOverride: new Uri($"ws://127.0.0.1:{port}/connect"));
+        var events = new List<string>();
+        using var client = new McpRelayClient(vault.Manager, config, trackEvent: (name, properties) => events.Add($"{name} {properties.Count}"),
+            connectUriOverride: new Uri($"ws://127.0.0.1:{port}/connect"));
 
         client.Enable();
         for (var i = 0; i < 100 && client.Status != RelayStatus.Connected; i++) await Task.Delay(50);
@@ -41,5 +43,6 @@ public class RelayTests
         client.Disable();
         Assert.Equal(RelayStatus.Offline, client.Status);
         Assert.False(config.IsEnabled);
+        Assert.Contains("vault_chatgpt_relay_connected 0", events);
     }
 }
