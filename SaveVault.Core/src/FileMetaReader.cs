@@ -110,10 +110,10 @@ public static partial class FileMetaReader
                 continue;
             // For a line such as "Title: Foo" the text after the first ": " is returned; if
             // nothing follows, the whole line is used.
-            var heading = l.IndexOf(": ", StringComparison.Ordinal);
-            if (heading >= 0)
+            var colon = l.IndexOf(": ", StringComparison.Ordinal);
+            if (colon >= 0)
             {
-                var rest = l[(heading + 2)..].Trim();
+                var rest = l[(colon + 2)..].Trim();
                 if (rest.Length > 0)
                     return rest;
             }

@@ -276,7 +276,7 @@ public sealed class McpRelayClient : IDisposable
                 // back.
                 if (string.IsNullOrEmpty(response)) continue;
 
-                var responseBytes = Encoding.UTF8.GetBytes(response!);
+                var responseBytes = Encoding.UTF8.GetBytes(response);
                 await socketWriteGate.WaitAsync(token).ConfigureAwait(false);
                 try
                 {

@@ -92,7 +92,7 @@ public sealed class McpServer
             if (paramsElement.ValueKind == JsonValueKind.Object)
             {
                 if (paramsElement.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String)
-                    args["name"] = n.GetString()!;
+                    args["name"] = n.GetString();
                 if (paramsElement.TryGetProperty("arguments", out var a))
                     args["arguments"] = JsonSerializer.Deserialize<JsonElement>(a.GetRawText());
             }
